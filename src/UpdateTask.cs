@@ -432,6 +432,6 @@ namespace DikeUpdaterWin
             }
         }
 
-        private static string previousURL = @"https://updates.example/download/msi/Dike_{0}.msi";
+        private static string previousURL = System.Configuration.ConfigurationManager.AppSettings["previousURL"] ?? @"https://updates.example/download/msi/Dike_{0}.msi";
     }
 }

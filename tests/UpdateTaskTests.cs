@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
+using System.Threading.Tasks;
 using NUnit.Framework;
 
 namespace DikeUpdaterWin
@@ -23,6 +25,7 @@ namespace DikeUpdaterWin
         }
 
         static readonly string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        static readonly string src = Path.Combine(TestContext.CurrentContext.TestDirectory, "..", "..", "..", "..", "src");
         string work;
 
         [SetUp]
@@ -39,7 +42,7 @@ namespace DikeUpdaterWin
 
         string BuildPackage(string version)
         {
-            string wxs = Path.Combine(TestContext.CurrentContext.TestDirectory, "..", "..", "..", "..", "src", "package.wxs");
+            string wxs = Path.Combine(src, "package.wxs");
             string msi = Path.Combine(work, "Placeholder_" + version + ".msi");
             Process wixl = Process.Start(new ProcessStartInfo("wixl", string.Format("-D Version={0} -o \"{1}\" \"{2}\"", version, msi, wxs)) { UseShellExecute = false });
             wixl.WaitForExit();
@@ -84,7 +87,7 @@ namespace DikeUpdaterWin
             recorder.task = new UpdateTask(IntPtr.Zero, recorder);
             recorder.task.userCanceled = canceledBefore;
             recorder.task.execute();
-            string log = Directory.GetFiles(Path.Combine(home, ".dike"), "install_log_*.log").Single();
+            string log = Directory.GetFiles(Path.Combine(home, ".dike"), "install_log_*.log").OrderBy(File.GetLastWriteTimeUtc).Last();
             return File.ReadAllText(log, new UnicodeEncoding(false, false));
         }
 
@@ -126,7 +129,7 @@ namespace DikeUpdaterWin
         [Test]
         public void SameProductCode_IsLeftInPlace()
         {
-            string mine = Install(Path.Combine(TestContext.CurrentContext.TestDirectory, "..", "..", "..", "..", "src", "package.msi"));
+            string mine = Install(Path.Combine(src, "package.msi"));
 
             string log = Execute(new Recorder());
 
@@ -145,6 +148,62 @@ namespace DikeUpdaterWin
             log = Execute(new Recorder { cancelOn = "Aggiornamento" });
             Assert.That(Installed(), Is.EqualTo(new[] { old }));
             Assert.That(log, Does.Contain("RemoveInstalledProducts: 1602").And.Contain("Transaction rolled back"));
+        }
+
+        /// <summary>Installs 7.0.5, deletes its cached and its original package, and serves the original's bytes, or a 404 when not found.</summary>
+        string InstallWithoutPackages(bool found, out string original, out HttpListener server)
+        {
+            original = BuildPackage("7.0.5");
+            string old = Install(original);
+            byte[] body = File.ReadAllBytes(original);
+            File.Delete(original);
+            File.Delete(Info(old, "LocalPackage"));
+
+            HttpListener listener = server = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:18765/");
+            listener.Start();
+            Task.Run(() =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context = listener.GetContext();
+                    bool served = found && context.Request.Url.AbsolutePath == "/7.0.5.msi";
+                    context.Response.StatusCode = served ? 200 : 404;
+                    if (served) context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+            });
+            return old;
+        }
+
+        [Test]
+        public void MissingPackage_IsDownloadedBeforeTheRemoval()
+        {
+            string original;
+            HttpListener server;
+            InstallWithoutPackages(true, out original, out server);
+            Recorder recorder = new Recorder();
+
+            using (server) Execute(recorder);
+
+            Assert.That(File.Exists(original));
+            Assert.That(recorder.messages, Has.Some.StartsWith("Download in corso"));
+            Assert.That(Info(Installed().Single(), "VersionString"), Is.EqualTo("7.1.0"));
+        }
+
+        [Test]
+        public void MissingPackage_NotServed_RollsBack()
+        {
+            string original;
+            HttpListener server;
+            string old = InstallWithoutPackages(false, out original, out server);
+
+            string log;
+            using (server) log = Execute(new Recorder());
+
+            Assert.That(Installed(), Is.EqualTo(new[] { old }));
+            Assert.That(log, Does.Contain("no package that opens as an installer database")
+                .And.Contain("RemoveInstalledProducts: 1612").And.Contain("Transaction rolled back"));
         }
     }
 }
