@@ -272,7 +272,7 @@ namespace DikeUpdaterWin
             int ret = MsiRecordGetString(hRecord, field, val, ref resLen);
             if (ret != 0)
             {
-                throw new Exception("MsiRecordGetString failed - " + Marshal.GetLastWin32Error());
+                throw new Exception("MsiRecordGetString failed - " + ret);
             }
             else
             {

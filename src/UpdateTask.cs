@@ -64,6 +64,7 @@ namespace DikeUpdaterWin
         string downloadedInstallersPath;
 
         string logPath;
+        static MSI.InstallUIHandler installUIHandler = new MSI.InstallUIHandler(MyInstallUIHandler);
 
         public UpdateTask(IntPtr HWND, IProgress<UpdateTaskStatus> prg) {
             parent = HWND;
@@ -174,11 +175,12 @@ namespace DikeUpdaterWin
                     MSI.MsiSetInternalUI(MSI.INSTALLUILEVEL.INSTALLUILEVEL_NONE | MSI.INSTALLUILEVEL.INSTALLUILEVEL_SOURCERESONLY | MSI.INSTALLUILEVEL.INSTALLUILEVEL_UACONLY, ref parent);
                     GCHandle thisObject = GCHandle.Alloc(this);
                     MSI.InstallUIHandler handler = MSI.MsiSetExternalUI(
-                            new MSI.InstallUIHandler(MyInstallUIHandler),
+                            installUIHandler,
                             MSI.INSTALLLOGMODE.INSTALLLOGMODE_PROPERTYDUMP,
                             GCHandle.ToIntPtr(thisObject));
                     rc = MSI.MsiConfigureProduct(p.productCode, 1, MSI.INSTALLSTATE.INSTALLSTATE_ABSENT);
                     MSI.MsiSetExternalUI(handler, MSI.INSTALLLOGMODE.INSTALLLOGMODE_INFO, IntPtr.Zero);
+                    thisObject.Free();
                     if (rc != 0) return rc;
                 }
             }
@@ -258,12 +260,13 @@ namespace DikeUpdaterWin
             MSI.MsiSetInternalUI(MSI.INSTALLUILEVEL.INSTALLUILEVEL_NONE | MSI.INSTALLUILEVEL.INSTALLUILEVEL_SOURCERESONLY | MSI.INSTALLUILEVEL.INSTALLUILEVEL_UACONLY, ref parent);
             GCHandle thisObject = GCHandle.Alloc(this);
             MSI.InstallUIHandler handler = MSI.MsiSetExternalUI(
-                new MSI.InstallUIHandler(MyInstallUIHandler),
+                installUIHandler,
                 MSI.INSTALLLOGMODE.INSTALLLOGMODE_PROPERTYDUMP,
                 GCHandle.ToIntPtr(thisObject));
             string opts = "LAUNCH_AFTER_INSTALL=1 MSIINSTALLPERUSER=1 ALLUSERS=2";
             result = MSI.MsiInstallProduct(tmpMsiPath, opts);
             MSI.MsiSetExternalUI(handler, MSI.INSTALLLOGMODE.INSTALLLOGMODE_INFO, IntPtr.Zero);
+            thisObject.Free();
             return result;
         }
 
@@ -415,6 +418,7 @@ namespace DikeUpdaterWin
                 }
             }
             MSI.MsiCloseHandle(hParams);
+            MSI.MsiCloseHandle(hView);
             return propValue;
         }
 
