@@ -31,7 +31,7 @@ namespace DikeUpdaterWin
 
         [DllImport("msi.dll", CharSet = CharSet.Auto, SetLastError = true)]
         public static extern uint MsiConfigureProduct(
-            string strUpgradeCode,
+            string strProductCode,
         int installLvl,
             INSTALLSTATE installState);
 
@@ -168,7 +168,7 @@ namespace DikeUpdaterWin
         }
 
         [DllImport("msi.dll", CharSet = CharSet.Unicode)]
-        public static extern uint MsiEndTransaction(TRANSACTION_STATE dwTransactionAttributes);
+        public static extern uint MsiEndTransaction(TRANSACTION_STATE dwTransactionState);
 
         public enum TRANSACTION_STATE
         {

@@ -274,13 +274,13 @@ namespace DikeUpdaterWin
         {
             string versionString = getProductInfoProperty(productCode, "VersionString");
 
-            string[] vOK = versionString.Split('.');
-            if (vOK.Length >= 3)
+            string[] versionParts = versionString.Split('.');
+            if (versionParts.Length >= 3)
             {
                 int vn = 0;
-                if (Int32.TryParse(vOK.ElementAt(0), out vn)) { p.versionMajor = vn; }
-                if (Int32.TryParse(vOK.ElementAt(1), out vn)) { p.versionMinor = vn; }
-                if (Int32.TryParse(vOK.ElementAt(2), out vn)) { p.versionPatch = vn; }
+                if (Int32.TryParse(versionParts.ElementAt(0), out vn)) { p.versionMajor = vn; }
+                if (Int32.TryParse(versionParts.ElementAt(1), out vn)) { p.versionMinor = vn; }
+                if (Int32.TryParse(versionParts.ElementAt(2), out vn)) { p.versionPatch = vn; }
             } else {
                 return false;
             }
