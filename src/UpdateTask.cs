@@ -71,7 +71,7 @@ namespace DikeUpdaterWin
             progress = prg;
             dikeHome = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".dike");
             downloadedInstallersPath = Path.Combine(dikeHome, "Installers");
-            logPath = string.Format("{0}", Path.Combine(dikeHome, "install_log_" + DateTime.Now.ToString(@"yyyyMMdd_Hmmss") + ".log"));
+            logPath = Path.Combine(dikeHome, "install_log_" + DateTime.Now.ToString(@"yyyyMMdd_Hmmss") + ".log");
         }
 
         public void execute()
@@ -203,10 +203,10 @@ namespace DikeUpdaterWin
             string statusMessage = "";
             if (foundProducts.Count > 0)
             {
-                statusMessage = string.Format("Aggiornamento Dike GoSign in corso. Prego attendere qualche istante");
+                statusMessage = "Aggiornamento Dike GoSign in corso. Prego attendere qualche istante";
             } else
             {
-                statusMessage = string.Format("Installazione Dike GoSign in corso. Prego attendere qualche istante");
+                statusMessage = "Installazione Dike GoSign in corso. Prego attendere qualche istante";
             }
 
             UpdateTaskStatus status = new UpdateTaskStatus(statusMessage, 0);
@@ -249,8 +249,7 @@ namespace DikeUpdaterWin
         private int doUIFullInstall(int result, string tmpMsiPath, bool defaultScopePerMachine)
         {
             MSI.MsiSetInternalUI(MSI.INSTALLUILEVEL.INSTALLUILEVEL_FULL, ref parent);
-            string opts = "LAUNCH_AFTER_INSTALL=1 MSIINSTALLPERUSER=1 ALLUSERS=2";
-            opts = string.Format("LAUNCH_AFTER_INSTALL=1 MSIINSTALLPERUSER={0} ALLUSERS=2", defaultScopePerMachine ? "" : "1");
+            string opts = string.Format("LAUNCH_AFTER_INSTALL=1 MSIINSTALLPERUSER={0} ALLUSERS=2", defaultScopePerMachine ? "" : "1");
             result = MSI.MsiInstallProduct(tmpMsiPath, opts);
             return result;
         }
@@ -410,9 +409,6 @@ namespace DikeUpdaterWin
                 IntPtr hRecord = IntPtr.Zero;
                 while (MSI.MsiViewFetch(hView, out hRecord) == 0)
                 {
-                    int charCount = 0;
-                    StringBuilder buf = new StringBuilder(128);
-                    MSI.MsiRecordGetString(hRecord, 1, buf, ref charCount);
                     propValue = MSI.GetString(hRecord, 1, 128);
                     MSI.MsiCloseHandle(hRecord);
                 }
