@@ -34,7 +34,7 @@ namespace DikeUpdaterWin
         public string versionString;
         public Version version;
         public bool perMachine = false;
-        public string ToString()
+        public override string ToString()
         {
             return string.Format(
                 "productId={0}, productName={1}, productCode={2}, localPackage={3}, installSource={4}, version={5}, perMachine={6}",
